@@ -1,0 +1,129 @@
+/*
+ * Chain lightning that strikes a hurtbox, then hops to the nearest other enemy until its bounces
+ * run out. Begin spawns the travelling visual. OnArrival deals electrical equipment damage and
+ * fires the global on-hit events. If bounces remain, it queues a fresh orb starting from the
+ * struck position. Every orb in one chain shares the same _bouncedObjects list and BullseyeSearch,
+ * so a health component that was damaged is never picked again.
+ */
+using System.Collections.Generic;
+using System.Linq;
+
+namespace GroovyEquipment
+{
+    internal class GroovyLightningOrb : RoR2.Orbs.Orb
+    {
+        public UnityEngine.GameObject effectPrefab;
+        public float damageValue;
+        public UnityEngine.GameObject attacker;
+        public RoR2.TeamIndex teamIndex;
+        public bool isCrit;
+        public RoR2.ProcChainMask procChainMask;
+        public float procCoefficient = 1f;
+        public RoR2.DamageColorIndex damageColorIndex;
+        /// <summary>
+        /// Counts hops after this hit. A value of 3 allows up to four hits: orbs with 3, 2, 1 and 0
+        /// remaining each strike, and the one at 0 stops.
+        /// </summary>
+        public int bouncesRemaining;
+        /// <summary>
+        /// Radius around the struck position in which the next target is sought.
+        /// </summary>
+        public float range = 20f;
+
+        /// <summary>
+        /// Passed by reference to each follow-up orb, so the whole chain shares one list.
+        /// </summary>
+        private List<RoR2.HealthComponent> _bouncedObjects = [];
+        private RoR2.BullseyeSearch _search;
+
+        public override void Begin()
+        {
+            // The orb's duration is sent as genericFloat so the visual travels for as long as the
+            // orb.
+            var effectData = new RoR2.EffectData
+            {
+                origin = origin,
+                genericFloat = duration
+            };
+            effectData.SetHurtBoxReference(target);
+            RoR2.EffectManager.SpawnEffect(effectPrefab, effectData, true);
+        }
+
+        public override void OnArrival()
+        {
+            // If the target is gone on arrival, the chain ends with no damage and no bounce.
+            if (!target) return;
+
+            var healthComponent = target.healthComponent;
+            if (healthComponent)
+            {
+                var info = new RoR2.DamageInfo()
+                {
+                    damage = damageValue,
+                    attacker = attacker,
+                    inflictor = null,
+                    force = UnityEngine.Vector3.zero,
+                    crit = isCrit,
+                    procChainMask = procChainMask,
+                    procCoefficient = procCoefficient,
+                    position = target.transform.position,
+                    damageColorIndex = damageColorIndex,
+                    damageType = new RoR2.DamageTypeCombo(RoR2.DamageType.Generic, RoR2.DamageTypeExtended.Electrical,
+                        RoR2.DamageSource.Equipment),
+                    inflictedHurtbox = target
+                };
+                healthComponent.TakeDamage(info);
+                RoR2.GlobalEventManager.instance.OnHitEnemy(info, healthComponent.gameObject);
+                RoR2.GlobalEventManager.instance.OnHitAll(info, healthComponent.gameObject);
+                // A target is recorded only when damage was dealt to it.
+                _bouncedObjects.Add(healthComponent);
+            }
+
+            if (bouncesRemaining <= 0) return;
+
+            var hurtBox = PickNextTarget(target.transform.position);
+            // The chain ends when no unhit enemy is within range.
+            if (!hurtBox) return;
+
+            // The next orb copies every damage setting. Only its origin, target and remaining
+            // bounce count differ.
+            RoR2.Orbs.OrbManager.instance.AddOrb(new GroovyLightningOrb
+            {
+                duration = duration,
+                origin = target.transform.position,
+                target = hurtBox,
+                effectPrefab = effectPrefab,
+                damageValue = damageValue,
+                attacker = attacker,
+                teamIndex = teamIndex,
+                isCrit = isCrit,
+                procChainMask = procChainMask,
+                procCoefficient = procCoefficient,
+                damageColorIndex = damageColorIndex,
+                bouncesRemaining = bouncesRemaining - 1,
+                range = range,
+                _bouncedObjects = _bouncedObjects,
+                _search = _search
+            });
+        }
+
+        private RoR2.HurtBox PickNextTarget(UnityEngine.Vector3 position)
+        {
+            // Created on the first bounce, then handed down the chain and reused.
+            _search ??= new RoR2.BullseyeSearch();
+            _search.searchOrigin = position;
+            _search.searchDirection = UnityEngine.Vector3.zero;
+            // Targets every team except neutral and the attacker's own team.
+            _search.teamMaskFilter = RoR2.TeamMask.allButNeutral;
+            _search.teamMaskFilter.RemoveTeam(teamIndex);
+            // Line of sight is not required, so bounces can pass through walls.
+            _search.filterByLoS = false;
+            _search.sortMode = RoR2.BullseyeSearch.SortMode.Distance;
+            _search.maxDistanceFilter = range;
+            _search.RefreshCandidates();
+            // Results are sorted nearest first, so this returns the closest enemy not yet hit, or
+            // null.
+            return _search.GetResults().FirstOrDefault(hurtBox => !_bouncedObjects.Contains(hurtBox.healthComponent));
+        }
+    }
+}
