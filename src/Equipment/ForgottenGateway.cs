@@ -6,7 +6,6 @@ using R2API.Networking;
 using R2API.Networking.Interfaces;
 using Rewired.ComponentControls.Effects;
 using RoR2;
-using RoR2.Networking;
 using RoR2BepInExPack;
 using TMPro;
 using UnityEngine;

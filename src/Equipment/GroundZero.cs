@@ -1,5 +1,4 @@
 using BepInEx.Configuration;
-using HG;
 using R2API;
 using RoR2;
 using RoR2.Navigation;

@@ -1,5 +1,4 @@
 using BepInEx;
-using HGCSharpUtils;
 using R2API;
 using Rewired.ComponentControls.Effects;
 using RoR2;
