@@ -57,6 +57,8 @@ namespace UnityEngine
         }
 
         public static void DestroyImmediate(Object obj) => Destroy(obj);
+
+        public static T[] FindObjectsOfType<T>() where T : Object => GameObject.scene.SelectMany(go => go.GetComponents<T>()).ToArray();
     }
 
     public class ScriptableObject : Object
