@@ -88,7 +88,7 @@ namespace R2API
 
 namespace R2API.Networking
 {
-    public enum NetworkDestination : byte { Clients = 1, Server = 2 }
+    public enum NetworkDestination : byte { Clients = 1 }
 
     public static class NetworkingAPI
     {
@@ -99,8 +99,8 @@ namespace R2API.Networking
     public static class NetMessageExtensions
     {
         /// <summary>
-        /// Serializes the message and delivers it to each peer it is meant for (the server, or every other peer),
-        /// which reads it into a new message and runs OnReceived as that peer.
+        /// Serializes the message and delivers it to every other peer, which reads it into a new message and runs
+        /// OnReceived as that peer.
         /// </summary>
         public static void Send(this INetMessage message, NetworkDestination destination)
         {
@@ -110,7 +110,7 @@ namespace R2API.Networking
             message.Serialize(writer);
             var sender = NetworkIdentity.localPeer;
             var peers = GameObject.scene.SelectMany(go => go.GetComponents<NetworkIdentity>()).Select(identity => identity.ownerPeer)
-                .Append(0).Distinct().Where(peer => destination == NetworkDestination.Server ? peer == 0 : peer != sender);
+                .Append(0).Distinct().Where(peer => peer != sender);
             try
             {
                 foreach (var peer in peers.ToArray())

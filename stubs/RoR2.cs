@@ -213,14 +213,12 @@ namespace RoR2
     public class DamageReport
     {
         public readonly DamageInfo damageInfo;
-        public readonly HealthComponent victim;
         public readonly CharacterBody victimBody, attackerBody;
         public readonly float damageDealt;
 
         public DamageReport(DamageInfo damageInfo, HealthComponent victim, float damageDealt)
         {
             this.damageInfo = damageInfo;
-            this.victim = victim;
             this.damageDealt = damageDealt;
             victimBody = victim.body;
             attackerBody = damageInfo.attacker ? damageInfo.attacker.GetComponent<CharacterBody>() : null;

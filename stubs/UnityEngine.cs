@@ -502,7 +502,6 @@ namespace UnityEngine.Networking
         /// <summary>The peer whose code is running now.</summary>
         public static int localPeer;
         public int ownerPeer;
-        public NetworkInstanceId netId => new(gameObject.id);
 
         public static bool HasEffectiveAuthority(GameObject gameObject) =>
             (gameObject.GetComponent<NetworkIdentity>() is { } identity ? identity.ownerPeer : 0) == localPeer;

@@ -95,6 +95,18 @@ namespace GroovyEquipment.Tests
         }
 
         [Fact]
+        public void Microbot_fires_at_the_nearest_enemy_when_the_user_hit_itself()
+        {
+            var stage = Start("Offensive Microbot", new Vector3(0f, 0f, 50f), new Vector3(0f, 0f, 200f));
+            stage.Player.equipmentSlot.ExecuteIfReady();
+
+            stage.HitPlayer(stage.Player, 10f, 1f);
+            stage.Step(0.5f);
+
+            Assert.Equal(new[] { 910f, 1000f }, stage.Monsters.Select(Health));
+        }
+
+        [Fact]
         public void Microbot_chain_never_strikes_an_enemy_twice_and_stops_after_25_hops()
         {
             var stage = Start("Offensive Microbot", Enumerable.Range(1, 30).Select(i => new Vector3(0f, 0f, 10f * i)).ToArray());
