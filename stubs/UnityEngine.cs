@@ -422,8 +422,8 @@ namespace UnityEngine
 
     /// <summary>
     /// Reads the placeholder bundle: one asset a line, "path[:Component+Component]|child/path[:Component]|...";
-    /// lines starting with # are comments. A .prefab is a prefab with those children and components; any other
-    /// path is an asset of the asked type.
+    /// lines starting with # are comments. An asset asked for as a GameObject is a prefab with those children and
+    /// components; any other is a blank asset of the asked type. An asset not listed is missing.
     /// </summary>
     public class AssetBundle : Object
     {
