@@ -49,7 +49,7 @@ namespace GroovyEquipment.Example
             Monsters = monsterPositions.Select((position, i) => Spawn($"Monster {i + 1}", position, TeamIndex.Monster, "mdlLemurian")).ToArray();
         }
 
-        public static CharacterBody Spawn(string name, Vector3 position, TeamIndex team, string modelName)
+        private static CharacterBody Spawn(string name, Vector3 position, TeamIndex team, string modelName)
         {
             var bodyObject = new GameObject(name);
             bodyObject.transform.position = position;

@@ -20,9 +20,9 @@ namespace RoR2
 {
     public enum TeamIndex : sbyte { None = -1, Neutral, Player, Monster, Lunar, Void, Count }
     public enum DamageColorIndex { Default, Item }
-    public enum HullClassification { Human, Golem, BeetleQueen }
+    public enum HullClassification { Human }
     public enum EquipmentIndex { None = -1 }
-    public enum ItemDisplayRuleType { ParentedPrefab, LimbMask }
+    public enum ItemDisplayRuleType { ParentedPrefab }
     [Flags] public enum DamageType : uint { Generic = 0, IgniteOnHit = 1 << 7 }
     [Flags] public enum DamageTypeExtended : uint { Generic = 0, Electrical = 1 << 10 }
     public enum DamageSource : byte { NoneSpecified, Equipment }
@@ -164,8 +164,7 @@ namespace RoR2
 
         public bool RollCrit() => Util.CheckRoll(crit);
         public void AddTimedBuff(BuffDef buffDef, float duration) => _timedBuffs.Add((buffDef, duration));
-        public int GetBuffCount(BuffDef buffDef) => _timedBuffs.Count(b => b.buff == buffDef);
-        public bool HasBuff(BuffDef buffDef) => GetBuffCount(buffDef) > 0;
+        public bool HasBuff(BuffDef buffDef) => _timedBuffs.Any(b => b.buff == buffDef);
 
         public void RemoveOldestTimedBuff(BuffDef buffDef)
         {
@@ -780,7 +779,7 @@ namespace RoR2.Navigation
 
 namespace EntityStates
 {
-    public enum InterruptPriority { Any, Skill, PrioritySkill, Pain, Stun, Frozen, Vehicle, Death }
+    public enum InterruptPriority { Any, Frozen }
 
     public class EntityState
     {

@@ -383,14 +383,11 @@ namespace UnityEngine
     public class Material : Object
     {
         public Shader shader;
-        private readonly Dictionary<string, Color> _colors = [];
         public Material(Shader shader) { this.shader = shader; }
-        public Material(Material source) : this(source.shader)
-        {
-            name = source.name;
-            _colors = new Dictionary<string, Color>(source._colors);
-        }
-        public void SetColor(string propertyName, Color color) => _colors[propertyName] = color;
+        public Material(Material source) : this(source.shader) { name = source.name; }
+
+        /// <summary>Rendering is not rebuilt: nothing reads a material's colours.</summary>
+        public void SetColor(string propertyName, Color color) { }
     }
 
     public class Renderer : Component
