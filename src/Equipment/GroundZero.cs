@@ -94,10 +94,10 @@ namespace GroovyEquipment.Equipment
 
             var scale = new Vector3(20f, 20f, 20f);
             _impactEffect.transform.localScale = scale;
-            var children = Assets.FindChild(_impactEffect, "Particles");
-            if (children)
+            var particles = Assets.FindChild(_impactEffect, "Particles");
+            if (particles)
             {
-                children.localScale = scale;
+                particles.localScale = scale;
             }
 
             // Needs to cover the large area.
@@ -365,7 +365,7 @@ namespace GroovyEquipment.Equipment
                 foreach (var camera in CameraRigController.readOnlyInstancesList)
                 {
                     var target = camera.target;
-                    if (target && (target.transform.position - transform.position).sqrMagnitude <= 120f * 120f)
+                    if (target && (target.transform.position - transform.position).sqrMagnitude <= Radius * Radius)
                     {
                         var tracker = target.GetComponent<GroundZeroDeafenedTracker>() ?? target.AddComponent<GroundZeroDeafenedTracker>();
                         tracker.Restart();
