@@ -7,19 +7,22 @@
  */
 using System.Collections.Generic;
 using System.Linq;
+using RoR2;
+using RoR2.Orbs;
+using UnityEngine;
 
 namespace GroovyEquipment
 {
-    internal class GroovyLightningOrb : RoR2.Orbs.Orb
+    internal class GroovyLightningOrb : Orb
     {
-        public UnityEngine.GameObject effectPrefab;
+        public GameObject effectPrefab;
         public float damageValue;
-        public UnityEngine.GameObject attacker;
-        public RoR2.TeamIndex teamIndex;
+        public GameObject attacker;
+        public TeamIndex teamIndex;
         public bool isCrit;
-        public RoR2.ProcChainMask procChainMask;
+        public ProcChainMask procChainMask;
         public float procCoefficient = 1f;
-        public RoR2.DamageColorIndex damageColorIndex;
+        public DamageColorIndex damageColorIndex;
         /// <summary>
         /// Counts hops after this hit. A value of 3 allows up to four hits: orbs with 3, 2, 1 and 0
         /// remaining each strike, and the one at 0 stops.
@@ -33,20 +36,20 @@ namespace GroovyEquipment
         /// <summary>
         /// Passed by reference to each follow-up orb, so the whole chain shares one list.
         /// </summary>
-        private List<RoR2.HealthComponent> _bouncedObjects = [];
-        private RoR2.BullseyeSearch _search;
+        private List<HealthComponent> _bouncedObjects = [];
+        private BullseyeSearch _search;
 
         public override void Begin()
         {
             // The orb's duration is sent as genericFloat so the visual travels for as long as the
             // orb.
-            var effectData = new RoR2.EffectData
+            var effectData = new EffectData
             {
                 origin = origin,
                 genericFloat = duration
             };
             effectData.SetHurtBoxReference(target);
-            RoR2.EffectManager.SpawnEffect(effectPrefab, effectData, true);
+            EffectManager.SpawnEffect(effectPrefab, effectData, true);
         }
 
         public override void OnArrival()
@@ -57,24 +60,24 @@ namespace GroovyEquipment
             var healthComponent = target.healthComponent;
             if (healthComponent)
             {
-                var info = new RoR2.DamageInfo()
+                var info = new DamageInfo()
                 {
                     damage = damageValue,
                     attacker = attacker,
                     inflictor = null,
-                    force = UnityEngine.Vector3.zero,
+                    force = Vector3.zero,
                     crit = isCrit,
                     procChainMask = procChainMask,
                     procCoefficient = procCoefficient,
                     position = target.transform.position,
                     damageColorIndex = damageColorIndex,
-                    damageType = new RoR2.DamageTypeCombo(RoR2.DamageType.Generic, RoR2.DamageTypeExtended.Electrical,
-                        RoR2.DamageSource.Equipment),
+                    damageType = new DamageTypeCombo(DamageType.Generic, DamageTypeExtended.Electrical,
+                        DamageSource.Equipment),
                     inflictedHurtbox = target
                 };
                 healthComponent.TakeDamage(info);
-                RoR2.GlobalEventManager.instance.OnHitEnemy(info, healthComponent.gameObject);
-                RoR2.GlobalEventManager.instance.OnHitAll(info, healthComponent.gameObject);
+                GlobalEventManager.instance.OnHitEnemy(info, healthComponent.gameObject);
+                GlobalEventManager.instance.OnHitAll(info, healthComponent.gameObject);
                 // A target is recorded only when damage was dealt to it.
                 _bouncedObjects.Add(healthComponent);
             }
@@ -87,7 +90,7 @@ namespace GroovyEquipment
 
             // The next orb copies every damage setting. Only its origin, target and remaining
             // bounce count differ.
-            RoR2.Orbs.OrbManager.instance.AddOrb(new GroovyLightningOrb
+            OrbManager.instance.AddOrb(new GroovyLightningOrb
             {
                 duration = duration,
                 origin = target.transform.position,
@@ -107,18 +110,18 @@ namespace GroovyEquipment
             });
         }
 
-        private RoR2.HurtBox PickNextTarget(UnityEngine.Vector3 position)
+        private HurtBox PickNextTarget(Vector3 position)
         {
             // Created on the first bounce, then handed down the chain and reused.
-            _search ??= new RoR2.BullseyeSearch();
+            _search ??= new BullseyeSearch();
             _search.searchOrigin = position;
-            _search.searchDirection = UnityEngine.Vector3.zero;
+            _search.searchDirection = Vector3.zero;
             // Targets every team except neutral and the attacker's own team.
-            _search.teamMaskFilter = RoR2.TeamMask.allButNeutral;
+            _search.teamMaskFilter = TeamMask.allButNeutral;
             _search.teamMaskFilter.RemoveTeam(teamIndex);
             // Line of sight is not required, so bounces can pass through walls.
             _search.filterByLoS = false;
-            _search.sortMode = RoR2.BullseyeSearch.SortMode.Distance;
+            _search.sortMode = BullseyeSearch.SortMode.Distance;
             _search.maxDistanceFilter = range;
             _search.RefreshCandidates();
             // Results are sorted nearest first, so this returns the closest enemy not yet hit, or
