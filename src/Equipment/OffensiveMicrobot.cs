@@ -220,7 +220,6 @@ namespace GroovyEquipment.Equipment
             if (!target) return;
 
             // Create orb
-            OrbManager orbManager = OrbManager.instance;
             GroovyLightningOrb lightningOrb = new GroovyLightningOrb()
             {
                 duration = .1f,
@@ -237,7 +236,7 @@ namespace GroovyEquipment.Equipment
                 range = TargetRange
             };
 
-            orbManager.AddOrb(lightningOrb);
+            OrbManager.instance.AddOrb(lightningOrb);
         }
 
         private Vector3? FindMicrobotPosition(CharacterBody body)
