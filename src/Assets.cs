@@ -9,7 +9,6 @@
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using R2API;
 using RoR2;
 using UnityEngine;
 

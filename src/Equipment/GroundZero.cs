@@ -1,14 +1,11 @@
-using BepInEx.Configuration;
 using R2API;
 using RoR2;
 using RoR2.Navigation;
 using RoR2.Projectile;
 using RoR2BepInExPack;
 using System;
-using System.Linq;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
-using UnityEngine.Networking;
 
 namespace GroovyEquipment.Equipment
 {

@@ -1,11 +1,8 @@
-using BepInEx;
 using R2API;
 using Rewired.ComponentControls.Effects;
 using RoR2;
 using RoR2.Orbs;
-using System;
 using System.Collections.Generic;
-using System.Linq;
 using UnityEngine;
 using UnityEngine.Networking;
 using static RoR2BepInExPack.GameAssetPathsBetter.RoR2_Base_Loader;
