@@ -6,6 +6,7 @@ using R2API.Networking;
 using R2API.Networking.Interfaces;
 using Rewired.ComponentControls.Effects;
 using RoR2;
+using RoR2.Navigation;
 using RoR2BepInExPack;
 using TMPro;
 using UnityEngine;
@@ -325,9 +326,9 @@ internal class GatewayBlinkState : BaseState {
 
     private void SnapDestinationToGround() {
         if (SceneInfo.instance is not { } sceneInfo || !sceneInfo.groundNodes) return;
-        RoR2.Navigation.NodeGraph.NodeIndex closestNode =
+        NodeGraph.NodeIndex closestNode =
             sceneInfo.groundNodes.FindClosestNode(_blinkDestination, characterBody.hullClassification);
-        if (closestNode != RoR2.Navigation.NodeGraph.NodeIndex.invalid
+        if (closestNode != NodeGraph.NodeIndex.invalid
             && sceneInfo.groundNodes.GetNodePosition(closestNode, out Vector3 nodePos)) {
             _blinkDestination = nodePos + (transform.position - characterBody.footPosition);
         }
